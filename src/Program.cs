@@ -32,7 +32,7 @@ namespace Self_Update_Helper {
         }
 
         static void doUpdate(string launcherExeName) {
-            if (!File.Exists(@"Data\Launcher\Temp\LU\NewLauncherVersion.exe")) {
+            if (!File.Exists(@"Data/Launcher/Temp/LU/NewLauncherVersion.exe")) {
                 throw new Exception("'NewLauncherVersion.exe' not found.");
             }
 
@@ -52,10 +52,10 @@ namespace Self_Update_Helper {
             // kill loop comes first.
             File.Delete(String.Format("{0}", launcherExeName));
             Console.WriteLine("Writing new file");
-            File.Move(@"Data\Launcher\Temp\LU\NewLauncherVersion.exe", String.Format("{0}", launcherExeName));
+            File.Move(@"Data/Launcher/Temp/LU/NewLauncherVersion.exe", String.Format("{0}", launcherExeName));
 
             //install other stuff
-            var filesToInstall = File.ReadAllLines(@"Data\Launcher\Temp\LU\FileList.txt");
+            var filesToInstall = File.ReadAllLines(@"Data/Launcher/Temp/LU/FileList.txt");
             foreach (string fileToInstall in filesToInstall) {
                 // The launcher itself was already moved into place above, so its list entry is
                 // skipped; blank lines are skipped too.
@@ -65,12 +65,12 @@ namespace Self_Update_Helper {
 
                 Console.WriteLine(String.Format("Installing '{0}'", fileToInstall));
 
-                string newFileLoc = String.Format(@"Data\Launcher\Temp\LU\{0}", fileToInstall);
+                string newFileLoc = String.Format(@"Data/Launcher/Temp/LU/{0}", fileToInstall);
                 string oldFileLoc = String.Format("{0}", fileToInstall);
                 // Entries from the list are joined to both the staging folder and the working
                 // directory, so entries with ".." or a rooted path are skipped rather than written
                 // elsewhere.
-                if (!isInsideFolder(newFileLoc, @"Data\Launcher\Temp\LU") || !isInsideFolder(oldFileLoc, ".")) {
+                if (!isInsideFolder(newFileLoc, @"Data/Launcher/Temp/LU") || !isInsideFolder(oldFileLoc, ".")) {
                     Console.WriteLine("[!] Invalid file path");
                     continue;
                 }
@@ -100,7 +100,7 @@ namespace Self_Update_Helper {
             Console.WriteLine("Deleting temp update files");
             // Runs only after every entry is handled; a failure above leaves the staging folder
             // for a later run.
-            Directory.Delete(@"Data\Launcher\Temp\LU", recursive: true);
+            Directory.Delete(@"Data/Launcher/Temp/LU", recursive: true);
 
             Console.WriteLine("Completed installation");
             Console.WriteLine(String.Format("Starting '{0}'..", launcherExeName));
