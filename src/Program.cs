@@ -124,11 +124,13 @@ namespace Self_Update_Helper {
 
         /// <summary>
         /// Returns false on the first failed Kill, leaving later processes for the next pass.
+        /// Waits for each killed process to exit, as Kill only starts its end.
         /// </summary>
         static bool killProcess(string pName) {
             foreach (var process in Process.GetProcessesByName(pName)) {
                 try {
                     process.Kill();
+                    process.WaitForExit();
                 } catch (Exception) {
                     return false;
                 }
