@@ -16,7 +16,7 @@ namespace Self_Update_Helper {
 
             string launcherExeName = args[0];
 
-            if (!File.Exists(String.Format("{0}", launcherExeName))) {
+            if (!File.Exists(launcherExeName)) {
                 logError(String.Format("'{0}' not found.", launcherExeName));
                 return;
             }
@@ -50,9 +50,9 @@ namespace Self_Update_Helper {
             Console.WriteLine("Deleting old file");
             // The old executable can only be deleted once the process is gone, which is why the
             // kill loop comes first.
-            File.Delete(String.Format("{0}", launcherExeName));
+            File.Delete(launcherExeName);
             Console.WriteLine("Writing new file");
-            File.Move(@"Data/Launcher/Temp/LU/NewLauncherVersion.exe", String.Format("{0}", launcherExeName));
+            File.Move(@"Data/Launcher/Temp/LU/NewLauncherVersion.exe", launcherExeName);
 
             //install other stuff
             var filesToInstall = File.ReadAllLines(@"Data/Launcher/Temp/LU/FileList.txt");
@@ -66,7 +66,7 @@ namespace Self_Update_Helper {
                 Console.WriteLine(String.Format("Installing '{0}'", fileToInstall));
 
                 string newFileLoc = String.Format(@"Data/Launcher/Temp/LU/{0}", fileToInstall);
-                string oldFileLoc = String.Format("{0}", fileToInstall);
+                string oldFileLoc = fileToInstall;
                 // Entries from the list are joined to both the staging folder and the working
                 // directory, so entries with ".." or a rooted path are skipped rather than written
                 // elsewhere.
@@ -105,7 +105,7 @@ namespace Self_Update_Helper {
             Console.WriteLine("Completed installation");
             Console.WriteLine(String.Format("Starting '{0}'..", launcherExeName));
 
-            Process.Start(String.Format("{0}", launcherExeName), "1");
+            Process.Start(launcherExeName, "1");
         }
 
         /// <summary>
